@@ -25,7 +25,7 @@ public sealed class FQPremiumSetup:Form{
  /// Maps each payload file name to its expected SHA-256 as hex. The keys are also the zip entry
  /// names and must match the keys of dirs, because the install loop looks up hashes[item.Key].
  /// </summary>
- Dictionary<string,string> hashes=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase){{"FQ_ADAM V2.ex5","611E923132E2FCA93BC3F3C160CA12CF558B161D00C141D4D547CF21DA401942"},{"FQ_ADAM_EA_V2.ex5","74B497C3574CA2672AF00ABB60ECA1A2D8CDB9271896E26596DEEF255FE89317"},{"libcrypto-1_1-x64.dll","F7C200AA4DCAFD410D844B7AB09257918FE7685870046A49D9333634757EE50B"}};
+ Dictionary<string,string> hashes=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase){{"FQ_ADAM V2.ex5","794865341D63E3F7F800F91FE30F2DEEC76D2088CB1004D13033D17B762DB112"},{"FQ_ADAM_EA_V2.ex5","42F161ACF76EF5E835E902A4383B0A22547BE3346097471B06DD068FC588D180"},{"libcrypto-1_1-x64.dll","E066E4BFFAD6BCBAADF405114A2966D8C62D2BF819026D40F3027A0618B9EB13"}};
  /// <summary>
  /// Maps each payload file to the MQL5 subfolder it is copied into.
  /// </summary>
