@@ -68,6 +68,7 @@ sealed class Dialogs : IDisposable
     public readonly List<string> Seen = new List<string>();
     public bool CompletionShown;
     readonly Queue<DialogResult> answers;
+    readonly HashSet<Form> answered = new HashSet<Form>();
     readonly Timer timer = new Timer();
 
     public Dialogs(params DialogResult[] answers)
@@ -82,7 +83,7 @@ sealed class Dialogs : IDisposable
     {
         foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
         {
-            if (!f.Visible || !f.Modal) continue;
+            if (!f.Visible || !f.Modal || !answered.Add(f)) continue;
             if (f is FQCompletion)
             {
                 CompletionShown = true;
