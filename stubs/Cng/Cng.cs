@@ -107,18 +107,20 @@ namespace System.Security.Cryptography
 
         public byte[] SignData(byte[] data)
         {
-            ISigner signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
-            signer.Init(true, key.PrivateKey);
-            signer.BlockUpdate(data, 0, data.Length);
-            return signer.GenerateSignature();
+            return Signer(true, data).GenerateSignature();
         }
 
         public bool VerifyData(byte[] data, byte[] signature)
         {
+            return Signer(false, data).VerifySignature(signature);
+        }
+
+        private ISigner Signer(bool signing, byte[] data)
+        {
             ISigner signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
-            signer.Init(false, key.PublicKey);
+            signer.Init(signing, signing ? (ICipherParameters)key.PrivateKey : key.PublicKey);
             signer.BlockUpdate(data, 0, data.Length);
-            return signer.VerifySignature(signature);
+            return signer;
         }
 
         public void Dispose() { }
