@@ -103,10 +103,10 @@ try{ if(!FQVisualCRuntime.Installed()) FQVisualCRuntime.Require(); }catch(Except
  install.Enabled=false;progress.Value=0; string temp=Path.Combine(root,"Files","FQ_V2_install_"+Guid.NewGuid().ToString("N"));string backup=Path.Combine(root,"Files","FQ_V2_premium_backup_"+DateTime.Now.ToString("yyyyMMdd_HHmmss_fff"));List<string> done=new List<string>();Dictionary<string,string> backed=new Dictionary<string,string>();
  try{
   status.Text="Preparando identidade segura no Windows…"; Application.DoEvents();
-  string bootstrapIdentity=Path.Combine(root,"Files","FQ_V2_PUBLIC_ID.txt");
+  string localIdentity=Path.Combine(root,"Files","FQ_V2_PUBLIC_ID.txt");
   string commonIdentity=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"MetaQuotes","Terminal","Common","Files","FQ_V2_PUBLIC_ID.txt");
   // The callback is invoked by PreparePublicData and returns true only when the user answers Yes.
-  string expectedIdentity=FQAutoDeviceIdentity.PreparePublicData(bootstrapIdentity,commonIdentity,delegate(){return MessageBox.Show(this,"A identidade anterior nao pode ser aberta pelo Windows. Deseja criar uma nova identidade segura, sem excluir a anterior? Sera necessaria nova aprovacao pelo ELLADEX Atendimento. O prazo da licenca sera preservado.","TordeNia | Recuperar identidade",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)==DialogResult.Yes;});
+  string expectedIdentity=FQAutoDeviceIdentity.PreparePublicData(localIdentity,commonIdentity,delegate(){return MessageBox.Show(this,"A identidade anterior nao pode ser aberta pelo Windows. Deseja criar uma nova identidade segura, sem excluir a anterior? Sera necessaria nova aprovacao pelo ELLADEX Atendimento. O prazo da licenca sera preservado.","TordeNia | Recuperar identidade",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)==DialogResult.Yes;});
   Directory.CreateDirectory(temp);int i=0;
   using(Stream resource=Assembly.GetExecutingAssembly().GetManifestResourceStream("FQPayload"))
   {
